@@ -9,11 +9,11 @@ using System.Windows.Forms;
 
 internal sealed class Baixador : Form
 {
-    private const string BaseUrl = "https://installer-host.example/downloads/";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("VALMETRO_BASE_URL") ?? "https://installer-host.example/downloads/";
     private const string SetupName = "ValmeTro-Instalador.exe";
     private const string DataName = "ValmeTro-Instalador-1.bin";
-    private const string SetupSha256 = "1a1880453921cfe7c1827acc5cfa7c193436574ae0868a81b5c8a2f68526f289";
-    private const string DataSha256 = "0dab220b57e02deeb2a4a41b4e67da823d34b5a76f29b7a0985feb58db48bfc8";
+    private static readonly string SetupSha256 = Environment.GetEnvironmentVariable("VALMETRO_SETUP_SHA256") ?? "1a1880453921cfe7c1827acc5cfa7c193436574ae0868a81b5c8a2f68526f289";
+    private static readonly string DataSha256 = Environment.GetEnvironmentVariable("VALMETRO_DATA_SHA256") ?? "0dab220b57e02deeb2a4a41b4e67da823d34b5a76f29b7a0985feb58db48bfc8";
 
     private readonly string temp;
     private readonly Label status;
