@@ -83,11 +83,13 @@ internal sealed class Baixador : Form
             // Cancel is disabled here because once the installer starts there is no cancellation
             // path; ExecuteAsync waits for the process to exit.
             status.Text="Tudo pronto para instalar."; detail.Text="Siga as instruções que aparecerão na próxima janela."; progress.Style=ProgressBarStyle.Continuous; progress.Value=100; cancel.Enabled=false;
-            var process = Process.Start(new ProcessStartInfo(Path.Combine(temp,SetupName)){ WorkingDirectory=temp, UseShellExecute=true });
-            await Task.Run(()=>process.WaitForExit());
-            // Only exit code 0 counts as installed; any other code leaves the window open with the
-            // retry message.
-            installed = process.ExitCode==0;
+            using (var process = Process.Start(new ProcessStartInfo(Path.Combine(temp,SetupName)){ WorkingDirectory=temp, UseShellExecute=true }))
+            {
+                await Task.Run(()=>process.WaitForExit());
+                // Only exit code 0 counts as installed; any other code leaves the window open with
+                // the retry message.
+                installed = process.ExitCode==0;
+            }
         }
         catch(OperationCanceledException) { }
         catch(WebException ex) { if(!cancelRequested) MessageBox.Show("Não foi possível baixar o jogo. Confira sua conexão e tente novamente.\n\n"+ex.Message, "ValmeTro", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
