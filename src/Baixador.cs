@@ -107,13 +107,12 @@ internal sealed class Baixador : Form
 
     private async Task DownloadAsync(string name, int phase)
     {
-        DownloadProgressChangedEventHandler update = null;
         // The shared field lets Cancel reach the active client; it is reset after disposal so
         // CancelAsync is never called on a finished client.
         using (WebClient web = client = new WebClient())
         {
             web.Headers[HttpRequestHeader.UserAgent] = "ValmeTro-Installer/0.1";
-            web.DownloadProgressChanged += update = delegate(object sender, DownloadProgressChangedEventArgs e)
+            web.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
             {
                 // Clamped because ProgressPercentage can fall outside 0–100 when the server
                 // reports no length, and ProgressBar.Value throws out of range.
